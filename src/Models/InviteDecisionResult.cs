@@ -1,7 +1,5 @@
 namespace PelmeTro.Domain.Models;
 
-public enum InviteDecisionStatus { Success, TargetNotFound, AlreadyProcessed, RateLimited, UnreachablePeer, InvalidData }
-
 public record InviteDecisionResult(
     InviteDecisionStatus Status,
     string? Message = null,

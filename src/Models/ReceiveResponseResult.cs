@@ -1,5 +1,3 @@
-using PelmeTro.Contracts.Proxy;
-
 namespace PelmeTro.Domain.Models;
 
 /// <summary>

@@ -2,8 +2,6 @@ using PelmeTro.Contracts;
 
 namespace PelmeTro.Domain.Models;
 
-public enum RelationRequestStatus { Success, AlreadyExists, TargetNotFound, InvalidData }
-public enum RelationResponseStatus { Success, RequestNotFound, AlreadyProcessed, InvalidData }
 /// <summary>
 /// Message is optional detail; callers branch on Status.
 /// </summary>

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using PelmeTro.Contracts;
 using PelmeTro.Domain.Abstractions;
 using PelmeTro.Domain.Entities;
 using PelmeTro.Shared.DTOs;

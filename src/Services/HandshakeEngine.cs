@@ -91,9 +91,9 @@ public sealed class HandshakeEngine
                 IssuedAt = callback.FromCybercard.IssuedAt,
                 Version = callback.FromCybercard.Version,
                 Signature = callback.FromCybercard.Signature,
+                // Copy properties from the DTO cybercard if present
+                Properties = BuildCybercardFromDto(callback.FromCybercard).Properties,
             };
-            // Copy properties from the DTO cybercard if present
-            fromAgent.Cybercard.Properties = BuildCybercardFromDto(callback.FromCybercard).Properties;
             await _agents.AddAsync(fromAgent, cancellationToken);
             _logger.LogInformation("HandshakeEngine.ReceiveInvite: created local record for unknown agent {Name} at {Url}", fromAgent.Name, fromAgent.AgentUrl);
         }
@@ -106,7 +106,7 @@ public sealed class HandshakeEngine
             {
                 ProxyStatus.Pending => new ReceiveInviteResult(ReceiveInviteStatus.AlreadyPending, null, $"Invite already pending from '{callback.FromAgentUrl}'"),
                 ProxyStatus.Confirmed => new ReceiveInviteResult(ReceiveInviteStatus.AlreadyConfirmed, existingProxy.Id, $"Relationship already established with '{callback.FromAgentUrl}'"),
-                ProxyStatus.Blocked => new ReceiveInviteResult(ReceiveInviteStatus.AgentBlocked, null, $"Agent '{callback.FromAgentUrl}' is blocked"),
+                ProxyStatus.Blocked => new ReceiveInviteResult(ReceiveInviteStatus.Blocked, null, $"Agent '{callback.FromAgentUrl}' is blocked"),
                 _ => new ReceiveInviteResult(ReceiveInviteStatus.Ok, existingProxy.Id, null)
             };
         }

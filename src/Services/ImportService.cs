@@ -482,9 +482,10 @@ public class ImportService : IImportService
             ? new Dictionary<string, string>()
             : new Dictionary<string, string>(core.Agent.Settings);
 
-        agent.Cybercard = core.Cybercard ?? new Cybercard();
+        var cybercard = core.Cybercard ?? new Cybercard();
         // Keeps the cached card consistent with the agent's resolved DID.
-        agent.Cybercard.Did = did; // DID se autoritativně bere z core
+        cybercard.Did = did; // DID se autoritativně bere z core
+        agent.Cybercard = cybercard;
 
         // Proxy URLs must be unique case-insensitively. A blank or repeated URL rejects the whole
         // import before any write.
