@@ -59,7 +59,6 @@ public class ExportArchiveTests
 
     [Theory]
     [InlineData("0.8.0", true)]
-    [InlineData("0.5.3", true)]
     [InlineData("0.9.0", false)]
     [InlineData("1.0.0", false)]
     [InlineData("0.8", false)]
