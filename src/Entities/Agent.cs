@@ -120,7 +120,7 @@ public class Agent
         if (string.IsNullOrEmpty(url)) return string.Empty;
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
-            return uri.Scheme + "://" + uri.Host.ToLowerInvariant() + uri.AbsolutePath;
+            return uri.Scheme + "://" + uri.Authority.ToLowerInvariant() + uri.AbsolutePath;
         }
         return url.ToLowerInvariant();
     }

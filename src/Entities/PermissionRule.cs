@@ -27,7 +27,7 @@ public class PermissionRule
         if (ResourcePattern.EndsWith("/*"))
         {
             var prefix = ResourcePattern[..^2];
-            return resourceFullName.StartsWith(prefix);
+            return resourceFullName == prefix || resourceFullName.StartsWith(prefix + "/");
         }
         
         return ResourcePattern == resourceFullName;

@@ -170,15 +170,15 @@ public class CryptoService : ICryptoService
             message.SentAt.Hour, message.SentAt.Minute, message.SentAt.Second,
             DateTimeKind.Utc);
 
-        // Fields are joined with "|" unescaped, so a "|" inside Content or the URL can make two
-        // different messages produce the same text.
+        // Fields are joined with "|". The URL and Content are the free-text fields, so their "\"
+        // and "|" are escaped; text without either hashes as before.
         var payload = string.Join(
             "|",
             [
                 message.ConversationId.ToString("N"),
-                message.PartnerAgentUrl,
+                EscapeField(message.PartnerAgentUrl),
                 message.Direction,
-                message.Content,
+                EscapeField(message.Content),
                 sentAtNormalized.ToString("O"),
                 message.Type
             ]);
@@ -186,6 +186,11 @@ public class CryptoService : ICryptoService
         var dataBytes = System.Text.Encoding.UTF8.GetBytes(payload);
         return SHA256.HashData(dataBytes);
     }
+
+    /// <summary>
+    /// Escapes "\" and "|" with a "\", so a field cannot run into the next one in HashMessage.
+    /// </summary>
+    private static string? EscapeField(string? value) => value?.Replace("\\", "\\\\").Replace("|", "\\|");
 
     /// <summary>
     /// Firma un messaggio con chiave privata e imposta la proprietà Signature.

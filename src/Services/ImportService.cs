@@ -133,12 +133,12 @@ public class ImportService : IImportService
         {
             // An AgentExportException keeps its own code. Any other exception becomes Unknown,
             // with its message wrapped in Import.SaveFailed.
-            await RollbackAsync(agent.Id, addedRooms, addedFiles, addedAgents, cancellationToken);
+            await RollbackAsync(agent.Id, addedRooms, addedFiles, addedAgents, CancellationToken.None);
             return ImportAgentResultDto.Fail(ex.ErrorCode ?? ImportErrorCode.BadFormat, ex.Message);
         }
         catch (Exception ex)
         {
-            await RollbackAsync(agent.Id, addedRooms, addedFiles, addedAgents, cancellationToken);
+            await RollbackAsync(agent.Id, addedRooms, addedFiles, addedAgents, CancellationToken.None);
             return ImportAgentResultDto.Fail(ImportErrorCode.Unknown, _localizer["Import.SaveFailed", ex.Message]);
         }
     }
@@ -408,7 +408,8 @@ public class ImportService : IImportService
         List<Guid> addedAgentIds, CancellationToken ct)
     {
         // Order is files, rooms, contacts, then the imported agent last. Each step swallows its
-        // own error so the remaining deletes still run.
+        // own error so the remaining deletes still run. Callers pass CancellationToken.None, so a
+        // cancelled import is still undone.
         foreach (var fileId in addedFiles)
         {
             try { await _fileStore.DeleteAsync(fileId, ct); } catch (Exception) { /* rollback best-effort */ }

@@ -40,12 +40,14 @@ public class CryptoServiceTests
     public void MailboxMessage_VerifiesUntilContentChanges()
     {
         var (publicKey, privateKey) = _crypto.GenerateKeyPair();
-        var message = new MailboxMessage { ConversationId = Guid.NewGuid(), PartnerAgentUrl = "https://bob.example", Content = "hi", SentAt = DateTime.UtcNow };
+        var message = new MailboxMessage { ConversationId = Guid.NewGuid(), PartnerAgentUrl = "https://bob.example", Content = "hi|Incoming|there", SentAt = DateTime.UtcNow };
 
         _crypto.SignMessage(message, privateKey);
 
         Assert.True(_crypto.VerifyMessage(message, publicKey));
         message.Content = "hi!";
+        Assert.False(_crypto.VerifyMessage(message, publicKey));
+        (message.PartnerAgentUrl, message.Content) = ("https://bob.example|Incoming|hi", "there");
         Assert.False(_crypto.VerifyMessage(message, publicKey));
     }
 

@@ -114,6 +114,16 @@ public class HandshakeEngineTests
     }
 
     [Fact]
+    public void GetProxy_TellsApartAgentsOnOneHostByPort()
+    {
+        var agent = new Agent();
+        agent.AddProxy(new ProxyAgent { AgentUrl = "http://localhost:5001/agent" });
+        agent.AddProxy(new ProxyAgent { AgentUrl = "http://localhost:5002/agent" });
+
+        Assert.Equal("http://localhost:5002/agent", agent.GetProxy("http://LOCALHOST:5002/agent")!.AgentUrl);
+    }
+
+    [Fact]
     public async Task UriChange_RenamesProxies_CachedCards_AndTheLocalAgent()
     {
         var (_, bobProxy) = await LocalInviteAsync();

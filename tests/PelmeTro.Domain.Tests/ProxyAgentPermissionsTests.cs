@@ -33,5 +33,8 @@ public class ProxyAgentPermissionsTests
 
         Assert.Equal(PermissionAction.Deny, permissions.CheckAccess("aspect/mood"));
         Assert.Equal(PermissionAction.Deny, new ProxyAgentPermissions().CheckAccess("profile", "name"));
+        var scoped = new ProxyAgentPermissions();
+        scoped.RebuildEffectiveRules(new List<PermissionRule> { Rule("profile/*", PermissionAction.Allow) });
+        Assert.Equal(PermissionAction.Deny, scoped.CheckAccess("profiles", "name"));
     }
 }
