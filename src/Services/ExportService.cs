@@ -67,7 +67,7 @@ public class ExportService : IExportService
     {
         return new AgentCoreExport
         {
-            FormatVersion = "0.8.0",
+            FormatVersion = ExportFormat.FormatVersion,
             Agent = new AgentCoreData
             {
                 Id = agent.Id,
@@ -226,7 +226,7 @@ public class ExportService : IExportService
             // The stream is disposed as soon as it is copied, before the next file opens. Each
             // file is still held whole in memory, and all blobs are held together until the
             // archive is built.
-            await using (var payload = opened.Value.Item2)
+            await using (var payload = opened.Value.Content)
             {
                 await payload.CopyToAsync(data, ct);
             }
