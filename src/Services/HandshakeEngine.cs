@@ -107,7 +107,7 @@ public sealed class HandshakeEngine
                 ProxyStatus.Pending => new ReceiveInviteResult(ReceiveInviteStatus.AlreadyPending, null, $"Invite already pending from '{callback.FromAgentUrl}'"),
                 ProxyStatus.Confirmed => new ReceiveInviteResult(ReceiveInviteStatus.AlreadyConfirmed, existingProxy.Id, $"Relationship already established with '{callback.FromAgentUrl}'"),
                 ProxyStatus.Blocked => new ReceiveInviteResult(ReceiveInviteStatus.Blocked, null, $"Agent '{callback.FromAgentUrl}' is blocked"),
-                _ => new ReceiveInviteResult(ReceiveInviteStatus.Ok, existingProxy.Id, null)
+                _ => new ReceiveInviteResult(ReceiveInviteStatus.Ok, existingProxy.Id)
             };
         }
 
@@ -137,7 +137,7 @@ public sealed class HandshakeEngine
         _notifications.ProxyStatusChanged(callback.FromAgentUrl);
 
         _logger.LogInformation("HandshakeEngine.ReceiveInvite: received invite from {FromUrl} for {TargetUrl}", callback.FromAgentUrl, targetAgent.AgentUrl);
-        return new ReceiveInviteResult(ReceiveInviteStatus.Ok, proxy.Id, null);
+        return new ReceiveInviteResult(ReceiveInviteStatus.Ok, proxy.Id);
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ public sealed class HandshakeEngine
             await _agents.AddAsync(respondingAgent, cancellationToken);
         }
 
-        return new ReceiveResponseResult(ReceiveResponseStatus.Ok, null);
+        return new ReceiveResponseResult(ReceiveResponseStatus.Ok);
     }
 
     // -------------------------------------------------------------------------
@@ -267,7 +267,7 @@ public sealed class HandshakeEngine
         proxy.IncomingRelations = incoming;
         await _proxies.UpdateAsync(proxy, cancellationToken);
 
-        return new RelationRequestResult(RelationRequestStatus.Ok, null);
+        return new RelationRequestResult(RelationRequestStatus.Ok);
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ public sealed class HandshakeEngine
         }
 
         await _proxies.UpdateAsync(proxy, cancellationToken);
-        return new RelationResponseResult(RelationResponseStatus.Ok, null);
+        return new RelationResponseResult(RelationResponseStatus.Ok);
     }
 
     /// <summary>
@@ -398,26 +398,26 @@ public sealed class HandshakeEngine
         var proxy = await _proxies.GetByIdAsync(response.ProxyId, cancellationToken);
         if (proxy is null)
         {
-            return new InviteDecisionResult(InviteDecisionStatus.ProxyNotFound, $"Invite with ID '{response.ProxyId}' not found", null, default, null, null, null);
+            return new InviteDecisionResult(InviteDecisionStatus.ProxyNotFound, $"Invite with ID '{response.ProxyId}' not found");
         }
 
         if (proxy.Status != ProxyStatus.Pending)
         {
-            return new InviteDecisionResult(InviteDecisionStatus.AlreadyResponded, $"Invite already responded with status '{proxy.Status}'", null, default, null, null, null);
+            return new InviteDecisionResult(InviteDecisionStatus.AlreadyResponded, $"Invite already responded with status '{proxy.Status}'");
         }
 
         // Resolve the local sender agent (the Yang whose proxy points at us)
         var senderAgent = await _agents.GetByUrlAsync(proxy.AgentUrl, cancellationToken);
         if (senderAgent is null)
         {
-            return new InviteDecisionResult(InviteDecisionStatus.SenderNotFound, $"Sender agent '{proxy.AgentUrl}' not found", null, default, null, null, null);
+            return new InviteDecisionResult(InviteDecisionStatus.SenderNotFound, $"Sender agent '{proxy.AgentUrl}' not found");
         }
 
         // Resolve the local receiver agent
         var receiverAgent = await _agents.GetByIdAsync(proxy.AgentId, cancellationToken);
         if (receiverAgent is null)
         {
-            return new InviteDecisionResult(InviteDecisionStatus.ReceiverNotFound, $"Receiver agent with ID '{proxy.AgentId}' not found", null, default, null, null, null);
+            return new InviteDecisionResult(InviteDecisionStatus.ReceiverNotFound, $"Receiver agent with ID '{proxy.AgentId}' not found");
         }
 
         switch (response.Decision)
@@ -443,7 +443,7 @@ public sealed class HandshakeEngine
                 var followerProxyId = await ResolveSenderProxyByUrlAsync(senderAgent, receiverAgent, cancellationToken);
                 return new InviteDecisionResult(InviteDecisionStatus.Ok, null, senderAgent.AgentUrl, followerProxyId, receiverAgent.AgentUrl, "follower", response.RelationType.Value);
             default:
-                return new InviteDecisionResult(InviteDecisionStatus.UnknownDecision, $"Unknown decision: {response.Decision}. Allowed: confirm, reject, block, follower", null, default, null, null, null);
+                return new InviteDecisionResult(InviteDecisionStatus.UnknownDecision, $"Unknown decision: {response.Decision}. Allowed: confirm, reject, block, follower");
         }
     }
 
