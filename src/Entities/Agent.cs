@@ -50,16 +50,6 @@ public class Agent
     public List<MailboxMessage> Messages { get; set; } = new();
 
     /// <summary>
-    /// Re-creates both lists the initializers already set, so a new Agent never has null
-    /// collections.
-    /// </summary>
-    public Agent()
-    {
-        Proxies = new List<ProxyAgent>();
-        Messages = new List<MailboxMessage>();
-    }
-
-    /// <summary>
     /// Each get deserializes a fresh copy, so changing the returned card does nothing until it is
     /// assigned back through the setter.
     /// </summary>

@@ -12,12 +12,6 @@ namespace PelmeTro.Domain.Services;
 /// </summary>
 public class CryptoService : ICryptoService
 {
-    /// <summary>
-    /// ECDSA key size follows from the nistP256 curve chosen below; this constant is not passed to
-    /// key creation.
-    /// </summary>
-    private const int KeySize = 256; // P-256 = 256 bit
-
     public (string PublicKeyBase64, string PrivateKeyBase64) GenerateKeyPair()
     {
         // Keys are returned as Base64 of SPKI (public) and unencrypted PKCS#8 (private), the
