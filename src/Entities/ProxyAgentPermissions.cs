@@ -39,11 +39,11 @@ public class ProxyAgentPermissions
         var fullResource = action == null ? resourceType : $"{resourceType}/{action}";
         
         // Deny всегда побеждает
-        if (EffectiveRules.FirstOrDefault(r => r.Action == PermissionAction.Deny && r.Matches(fullResource)) is not null)
+        if (EffectiveRules.Any(r => r.Action == PermissionAction.Deny && r.Matches(fullResource)))
             return PermissionAction.Deny;
             
         // Allow
-        if (EffectiveRules.FirstOrDefault(r => r.Action == PermissionAction.Allow && r.Matches(fullResource)) is not null)
+        if (EffectiveRules.Any(r => r.Action == PermissionAction.Allow && r.Matches(fullResource)))
             return PermissionAction.Allow;
             
         // Дефолт - запрет
