@@ -94,7 +94,7 @@ public sealed class AgentOrchestrator : IAgentOrchestrator
         await _dataStore.SaveAgentAsync(agent, cancellationToken);
 
         // Sent only after the save, so a notification never announces a mode that was not stored.
-        await _notifications.SendNotificationAsync(NotifyModeChanged(agent, targetMode), cancellationToken);
+        await _notifications.SendNotificationAsync(CreateModeChangedNotification(agent, targetMode), cancellationToken);
 
         return ddo;
     }
@@ -140,7 +140,7 @@ public sealed class AgentOrchestrator : IAgentOrchestrator
         return ddo;
     }
 
-    private AgentNotification NotifyModeChanged(Agent agent, string newMode)
+    private AgentNotification CreateModeChangedNotification(Agent agent, string newMode)
     {
         var payloadJson = JsonSerializer.Serialize(new
         {
