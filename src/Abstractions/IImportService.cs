@@ -3,7 +3,7 @@ using PelmeTro.Shared.DTOs;
 namespace PelmeTro.Domain.Abstractions;
 
 /// <summary>
-/// Domain port for importing an agent from an archive (Invert of the export).
+/// Domain port for importing an agent from an archive (the reverse of the export).
 /// Handles registration, relationship reconstruction and consistency checks.
 /// </summary>
 public interface IImportService

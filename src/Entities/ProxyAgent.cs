@@ -170,7 +170,7 @@ public class ProxyAgent
             // Keeps an existing StartDate; only an unset one takes the confirmation time.
             if (outgoing.StartDate == default) outgoing.StartDate = ConfirmedAt.Value;
         }
-        // Assigned back unconditionally because the loop above changed the parsed copy.
+        // Assigned back unconditionally because the code above changed the parsed copy.
         OutgoingRelations = outgoingList;
 
         // В входящих (между Source и Target):
